@@ -204,7 +204,7 @@ namespace lanvoRo.Component
                     {
                         using (MemoryStream memory = new MemoryStream())
                         {
-                            file.Extract(fileName, memory);
+                            file[fileName].Extract(memory);
                             if (memory.Length == 0)
                                 throw new PackageException(String.Format("Could not read {0}.", fileName));
 
@@ -315,10 +315,10 @@ namespace lanvoRo.Component
                 {
                     this._PackageInfo.Save(memory);
                     memory.Position = 0;
-                    zip.AddEntry("package.info", "", memory);
+                    zip.AddEntry("package.info", memory);
                     foreach (string fileName in this._FileNames)
                     {
-                        zip.AddEntry(System.IO.Path.GetFileName(fileName), System.IO.Path.GetDirectoryName(fileName), this.Get(fileName));
+                        zip.AddEntry(fileName, this.Get(fileName));
                     }
                     zip.Save(filePath);
                 }
@@ -361,10 +361,10 @@ namespace lanvoRo.Component
                 {
                     this._PackageInfo.Save(memory);
                     memory.Position = 0;
-                    zip.AddEntry("package.info", "", memory);
+                    zip.AddEntry("package.info", memory);
                     foreach (string fileName in this._FileNames)
                     {
-                        zip.AddEntry(System.IO.Path.GetFileName(fileName), System.IO.Path.GetDirectoryName(fileName), this.Get(fileName));
+                        zip.AddEntry(fileName, this.Get(fileName));
                     }
                     using (MemoryStream mem = new MemoryStream())
                     {
@@ -455,11 +455,11 @@ namespace lanvoRo.Component
             package._Location = PackageLocation.Memory;
             package._PackagePath = ".";
             package._PackageInfo.XmlResolver = null;
-            using (ZipFile zip = ZipFile.Read(buffer))
+            using (ZipFile zip = ZipFile.Read(new MemoryStream(buffer)))
             {
                 using (MemoryStream mem = new MemoryStream())
                 {
-                    zip.Extract("package.info", mem);
+                    zip["package.info"].Extract(mem);
                     mem.Position = 0;
                     package._PackageInfo.Load(mem);
                 }
@@ -469,7 +469,7 @@ namespace lanvoRo.Component
                     package._FileNames.Add(node.InnerText);
                     using (MemoryStream mem = new MemoryStream())
                     {
-                        zip.Extract(node.InnerText, mem);
+                        zip[node.InnerText].Extract(mem);
                         if (mem.Length == 0)
                             throw new PackageException(String.Format("Could not read {0}.", node.InnerText));
                         byte[] data = new byte[mem.Length];
@@ -496,7 +496,7 @@ namespace lanvoRo.Component
             {
                 using (MemoryStream mem = new MemoryStream())
                 {
-                    zip.Extract("package.info", mem);
+                    zip["package.info"].Extract(mem);
                     mem.Position = 0;
                     package._PackageInfo.Load(mem);
                 }
@@ -506,7 +506,7 @@ namespace lanvoRo.Component
                     package._FileNames.Add(node.InnerText);
                     using (MemoryStream mem = new MemoryStream())
                     {
-                        zip.Extract(node.InnerText, mem);
+                        zip[node.InnerText].Extract(mem);
                         if (mem.Length == 0)
                             throw new PackageException(String.Format("Could not read {0}.", node.InnerText));
                         byte[] data = new byte[mem.Length];
@@ -779,7 +779,7 @@ namespace lanvoRo.Component
                     {
                         using (MemoryStream mem = new MemoryStream())
                         {
-                            zip.Extract("package.info", mem);
+                            zip["package.info"].Extract(mem);
                             mem.Position = 0;
                             pi.Load(mem);
                         }
@@ -795,7 +795,7 @@ namespace lanvoRo.Component
                             package._FileNames.Add(node.InnerText);
                             using (MemoryStream mem = new MemoryStream())
                             {
-                                zip.Extract(node.InnerText, mem);
+                                zip[node.InnerText].Extract(mem);
                                 if (mem.Length == 0)
                                     throw new PackageException(String.Format("Could not read {0}.", node.InnerText));
 
