@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using System.Xml;
 
 using lanvoRo.Component;
-using lanvoRo.Component.Package;
 
 
 namespace lanvoRo.Component.Loader
