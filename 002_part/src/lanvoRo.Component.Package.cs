@@ -451,39 +451,7 @@ namespace lanvoRo.Component
 
         protected static Package LoadFromMemory(byte[] buffer)
         {
-            Package package = new Package();
-            package._Location = PackageLocation.Memory;
-            package._PackagePath = ".";
-            package._PackageInfo.XmlResolver = null;
-            using (ZipFile zip = ZipFile.Read(new MemoryStream(buffer)))
-            {
-                using (MemoryStream mem = new MemoryStream())
-                {
-                    zip["package.info"].Extract(mem);
-                    mem.Position = 0;
-                    package._PackageInfo.Load(mem);
-                }
-
-                foreach (XmlNode node in package._PackageInfo.DocumentElement.SelectNodes("/package/files/file"))
-                {
-                    package._FileNames.Add(node.InnerText);
-                    using (MemoryStream mem = new MemoryStream())
-                    {
-                        zip[node.InnerText].Extract(mem);
-                        if (mem.Length == 0)
-                            throw new PackageException(String.Format("Could not read {0}.", node.InnerText));
-                        byte[] data = new byte[mem.Length];
-                        mem.Position = 0;
-                        int offset = 0;
-                        while (offset < mem.Length)
-                            offset += mem.Read(data, offset, (int)mem.Length - offset);
-
-                        package._FileData[node.InnerText.ToLower()] = data;
-                    }
-                }
-            }
-            package._ReadyWaitHandle.Set();
-            return package;
+            return Package.LoadFromMemory(new MemoryStream(buffer));
         }
 
         protected static Package LoadFromMemory(Stream buffer)
