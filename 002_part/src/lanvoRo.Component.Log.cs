@@ -127,7 +127,8 @@ namespace lanvoRo.Component
 
                 string line = string.Format("{0:yyyy-MM-dd HH:mm:ss} {1} [{2}] {3}{4}", DateTime.Now, level, this._Source, message, Environment.NewLine);
                 Log._RunLog.Append(line);
-                File.AppendAllText(Log._FileName, line);
+                if (Log._FileName != null)
+                    File.AppendAllText(Log._FileName, line);
             }
         }
         #endregion

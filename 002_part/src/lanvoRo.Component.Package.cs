@@ -179,6 +179,7 @@ namespace lanvoRo.Component
 
             byte[] data = new byte[fileStream.Length];
             int offset = 0;
+            fileStream.Position = 0;
             while (offset < fileStream.Length)
                 offset += fileStream.Read(data, offset, offset + 0x4000 > fileStream.Length ? (int)fileStream.Length - offset : 0x4000);
 
@@ -344,6 +345,9 @@ namespace lanvoRo.Component
                 throw new PackageException(String.Format("Could not extract: {0}", fileName));
 
             string path = System.IO.Path.Combine(folderPath, fileName);
+            string folder = System.IO.Path.GetFullPath(folderPath).TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
+            if (!System.IO.Path.GetFullPath(path).StartsWith(folder, StringComparison.Ordinal))
+                throw new PackageException(String.Format("Could not extract outside {0}: {1}", folderPath, fileName));
             if (!Directory.Exists(System.IO.Path.GetDirectoryName(path)))
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
 

@@ -13,8 +13,10 @@ namespace lanvoRo.Component.Tests
         {
             string first = Path.Combine(this._Directory, "first.log");
             string second = Path.Combine(this._Directory, "second.log");
-            Log.SetFileName(first);
+            Log.SetFileName(null);
             Log log = new Log("Test");
+            log.Write(Log.Level.INFORMATION, "before a file");
+            Log.SetFileName(first, true);
             int errors = Log.ErrorCount;
 
             Log.LoggingLevel = Log.Level.ERROR;
@@ -27,6 +29,7 @@ namespace lanvoRo.Component.Tests
             log.Write(Log.Level.INFORMATION, "after the move");
 
             Assert.Equal(errors + 2, Log.ErrorCount);
+            Assert.Contains("INFORMATION [Test] before a file", firstText);
             Assert.DoesNotContain("left out", firstText);
             Assert.Contains("ERROR [Test] kept 1", firstText);
             Assert.Contains("CRITICAL [Test] System.InvalidOperationException: broken", firstText);

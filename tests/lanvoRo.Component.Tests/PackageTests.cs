@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using Ionic.Zip;
 using Xunit;
 
@@ -98,7 +99,9 @@ namespace lanvoRo.Component.Tests
             Package source = TestFiles.WritePackage("Built", "1.0", "", "readme.txt", "hello", @"de\Built.resources.dll", "resources");
             Package.Cache = Package.Load(new Package[] { source });
             Package.Cache.AddFile("bytes.txt", Encoding.UTF8.GetBytes("from bytes"));
-            Package.Cache.AddFile("stream.txt", new MemoryStream(Encoding.UTF8.GetBytes("from a stream")));
+            MemoryStream written = new MemoryStream();
+            written.Write(Encoding.UTF8.GetBytes("from a stream"), 0, 13);
+            Assert.True(Task.Run(() => Package.Cache.AddFile("stream.txt", written)).Wait(10000));
             Assert.Throws<PackageException>(() => Package.Cache.AddFile("bytes.txt", new byte[1]));
             Package.Cache.SaveToFile("cache.package");
             Directory.Delete("Built", true);
@@ -107,6 +110,8 @@ namespace lanvoRo.Component.Tests
             Package cached = Package.Load("Built");
             cached.SaveToFolder("all");
             cached.SaveToFolder("one", "readme.txt");
+            cached.AddFile(@"..\outside.txt", Encoding.UTF8.GetBytes("outside"));
+            Assert.Throws<PackageException>(() => cached.SaveToFolder("again"));
 
             Assert.Equal(new string[] { "Built", "bytes.txt", "stream.txt" }, Package.Cache.FileNames);
             Assert.Equal("from a stream", Text(Package.Cache, "stream.txt"));
@@ -115,6 +120,7 @@ namespace lanvoRo.Component.Tests
             Assert.Equal("resources", File.ReadAllText(Path.Combine("all", "de", "Built.resources.dll")));
             Assert.Equal("hello", Text(Package.Load("all"), "readme.txt"));
             Assert.Equal(new string[] { Path.Combine("one", "readme.txt") }, Directory.GetFiles("one"));
+            Assert.False(File.Exists("outside.txt"));
         }
 
         [Fact]
