@@ -895,7 +895,7 @@ namespace lanvoRo.Component.Loader
                     bool.TryParse(packageNode.Attributes["active"].Value, out active);
 
                 pluginInfo = new PluginInfo(package, packageNode.ParentNode.Attributes["type"].Value, active);
-                if (!_Plugins.Contains(pluginInfo))
+                if (!_Plugins.Exists(plugin => plugin.Package.PackagePath == package.PackagePath))
                     _Plugins.Add(pluginInfo);
             }
             catch (Exception exception)
@@ -920,6 +920,8 @@ namespace lanvoRo.Component.Loader
 
             // get type node
             XmlNode typeNode = _Configuration.SelectSingleNode(string.Format("/configuration/plugins/plugin[@type=\"{0}\"]", type));
+            if (typeNode == null)
+                return false;
 
             // create 'package' node
             XmlNode packageNode = _Configuration.CreateElement("package");
