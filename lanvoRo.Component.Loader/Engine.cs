@@ -506,14 +506,14 @@ namespace lanvoRo.Component.Loader
             try
             {
                 _Log.Write(Log.Level.INFORMATION, "Loading package dependent assemblies...");
-                string[] dependedntAssemblies = programPackage.GetMultipleInfo("/package/program/dependencies/assembly");
-                if (dependedntAssemblies == null || dependedntAssemblies.Length == 0)
+                string[] dependentAssemblies = programPackage.GetMultipleInfo("/package/program/dependencies/assembly");
+                if (dependentAssemblies == null || dependentAssemblies.Length == 0)
                 {
                     _Log.Write(Log.Level.INFORMATION, "No package dependent assemblies.");
                 }
                 else
                 {
-                    foreach (string dependentAssemblyFileName in dependedntAssemblies)
+                    foreach (string dependentAssemblyFileName in dependentAssemblies)
                     {
                         try
                         {
@@ -855,14 +855,14 @@ namespace lanvoRo.Component.Loader
             try
             {
                 _Log.Write(Log.Level.INFORMATION, "Loading plugin dependent assemblies...");
-                string[] dependedntAssemblies = package.GetMultipleInfo("/package/plugin/dependencies/assembly");
-                if (dependedntAssemblies == null || dependedntAssemblies.Length == 0)
+                string[] dependentAssemblies = package.GetMultipleInfo("/package/plugin/dependencies/assembly");
+                if (dependentAssemblies == null || dependentAssemblies.Length == 0)
                 {
                     _Log.Write(Log.Level.INFORMATION, "No plugin dependent assemblies.");
                 }
                 else
                 {
-                    foreach (string dependentAssemblyFileName in dependedntAssemblies)
+                    foreach (string dependentAssemblyFileName in dependentAssemblies)
                     {
                         try
                         {
