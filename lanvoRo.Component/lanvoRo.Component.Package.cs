@@ -537,7 +537,7 @@ namespace lanvoRo.Component
                                 if (read == 0) break;
                                 mem.Write(buffer, 0, read);
                                 if (Package._OnPackageLoadProgress != null)
-                                    Package._OnPackageLoadProgress(ftpUrl, response2.ContentLength <= 0 ? 50 : (int)((((long)100) * mem.Length) / response2.ContentLength));
+                                    Package._OnPackageLoadProgress(ftpUrl, response2.ContentLength <= 0 ? 50 : (int)((100 * mem.Length) / response2.ContentLength));
                             }
                         }
 
@@ -565,8 +565,7 @@ namespace lanvoRo.Component
 
             if (Package._OnPackageLoadProgress != null)
                 Package._OnPackageLoadProgress(ftpUrl, 100);
-            PackageReadyHandler selfPRH = new PackageReadyHandler(package.OnPackageLoaded);
-            selfPRH(package);
+            package.OnPackageLoaded(package);
             if (readyHandler != null)
                 readyHandler(package);
 
@@ -621,7 +620,7 @@ namespace lanvoRo.Component
                                 if (read == 0) break;
                                 mem.Write(buffer, 0, read);
                                 if (Package._OnPackageLoadProgress != null)
-                                    Package._OnPackageLoadProgress(httpUrl, contentLength <= 0 ? 50 : (int)((((long)100) * mem.Length) / contentLength));
+                                    Package._OnPackageLoadProgress(httpUrl, contentLength <= 0 ? 50 : (int)((100 * mem.Length) / contentLength));
                             }
                         }
 
@@ -649,8 +648,7 @@ namespace lanvoRo.Component
 
             if (Package._OnPackageLoadProgress != null)
                 Package._OnPackageLoadProgress(httpUrl, 100);
-            PackageReadyHandler selfPRH = new PackageReadyHandler(package.OnPackageLoaded);
-            selfPRH(package);
+            package.OnPackageLoaded(package);
             if (readyHandler != null)
                 readyHandler(package);
 
@@ -714,8 +712,7 @@ namespace lanvoRo.Component
 
             if (Package._OnPackageLoadProgress != null)
                 Package._OnPackageLoadProgress(folderPath, 100);
-            PackageReadyHandler selfPRH = new PackageReadyHandler(package.OnPackageLoaded);
-            selfPRH(package);
+            package.OnPackageLoaded(package);
             if (readyHandler != null)
                 readyHandler(package);
 
@@ -798,8 +795,7 @@ namespace lanvoRo.Component
 
             if (Package._OnPackageLoadProgress != null)
                 Package._OnPackageLoadProgress(filePath, 100);
-            PackageReadyHandler selfPRH = new PackageReadyHandler(package.OnPackageLoaded);
-            selfPRH(package);
+            package.OnPackageLoaded(package);
             if (readyHandler != null)
                 readyHandler(package);
 
