@@ -267,7 +267,7 @@ namespace lanvoRo.Component
         {
             Package package = new Package();
             package._PackageInfo.LoadXml("<package><files></files></package>");
-            XmlNode xfile = package._PackageInfo.SelectSingleNode("/package/files");
+            XmlNode xfiles = package._PackageInfo.SelectSingleNode("/package/files");
 
             foreach (Package p in packages)
             {
@@ -275,7 +275,7 @@ namespace lanvoRo.Component
                 package._FileNames.Add(fileName);
                 XmlElement xelem = package._PackageInfo.CreateElement("file");
                 xelem.InnerText = fileName;
-                xfile.AppendChild(xelem);
+                xfiles.AppendChild(xelem);
 
                 package._FileData[fileName.ToLower()] = p.SaveToMemory();
 
@@ -448,9 +448,9 @@ namespace lanvoRo.Component
         {
             XmlNode node = currentPackageInfo.SelectSingleNode("/package/@version");
             if (node == null) return true;
-            XmlNode nnode = newPackageInfo.SelectSingleNode("/package/@version");
-            if (nnode == null) return false;
-            return Package.CompareVersions(nnode.Value, node.Value) > 0;
+            XmlNode newNode = newPackageInfo.SelectSingleNode("/package/@version");
+            if (newNode == null) return false;
+            return Package.CompareVersions(newNode.Value, node.Value) > 0;
         }
 
         protected static Package LoadFromMemory(byte[] buffer)
